@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Controls;
+using DmdControlSystem.ViewModels;
+using DmdControlSystem.Services;
+
+namespace DmdControlSystem
+{
+    // 1. 窗口类继承自 Window，实现了接口 IComponentConnector
+    public partial class MainWindow : Window
+    {
+        // 2. 构造函数：窗口启动时执行的第一段代码
+        public MainWindow()
+        {
+            // <--- 核心代码
+            USBDeviceManager usbService = new USBDeviceManager();
+            // The view model gets the USB service through its constructor, and bindings in this
+            // window resolve against it through DataContext.
+            this.DataContext = new MainViewModel(usbService);
+        }
+    }
+}
