@@ -11,6 +11,8 @@ namespace DmdControlSystem
         // 2. 构造函数：窗口启动时执行的第一段代码
         public MainWindow()
         {
+            InitializeComponent();
+
             // <--- 核心代码
             USBDeviceManager usbService = new USBDeviceManager();
             // The view model gets the USB service through its constructor, and bindings in this
