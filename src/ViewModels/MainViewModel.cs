@@ -28,7 +28,6 @@ namespace DmdControlSystem.ViewModels
         private readonly USBDeviceManager _usbService;
         private readonly ushort[] _status = new ushort[256];
         private byte[] _imageData;
-        private bool _isConnected;
         private string _outEndpointText;
         private string _inEndpointText;
         private string _versionText;
@@ -66,7 +65,7 @@ namespace DmdControlSystem.ViewModels
 
         public IHardwareDriver Driver { get; private set; }
 
-        public bool IsConnected { get => _isConnected; private set => SetProperty(ref _isConnected, value); }
+        public bool IsConnected => Driver != null;
         public string OutEndpointText { get => _outEndpointText; private set => SetProperty(ref _outEndpointText, value); }
         public string InEndpointText { get => _inEndpointText; private set => SetProperty(ref _inEndpointText, value); }
         public string VersionText { get => _versionText; private set => SetProperty(ref _versionText, value); }
@@ -109,7 +108,7 @@ namespace DmdControlSystem.ViewModels
             Driver = result.Driver;
             OutEndpointText = result.OutEndpointDesc;
             InEndpointText = result.InEndpointDesc;
-            IsConnected = result.IsSuccess;
+            OnPropertyChanged(nameof(IsConnected));
             if (result.IsSuccess)
                 RefreshCommand.Execute(null);
         }
