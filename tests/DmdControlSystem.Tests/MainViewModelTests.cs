@@ -18,6 +18,13 @@ namespace DmdControlSystem.Tests
             return _vm;
         }
 
+        private void WriteHex(string addr, string value)
+        {
+            _vm.RegisterAddressText = addr;
+            _vm.RegisterValueText = value;
+            _vm.WriteRegisterCommand.Execute(null);
+        }
+
         private bool Logged(string text) => _vm.LogMessages.Any(line => line.Contains(text));
 
         [Fact]
@@ -52,9 +59,7 @@ namespace DmdControlSystem.Tests
         public void Register_HexWriteReadsBack()
         {
             Connected();
-            _vm.RegisterAddressText = "0x41";
-            _vm.RegisterValueText = "1a2B";
-            _vm.WriteRegisterCommand.Execute(null);
+            WriteHex("0x41", "1a2B");
             Assert.Equal(0x1A2B, Board.Registers[0x41]);
 
             _vm.RegisterValueText = "";
@@ -66,13 +71,10 @@ namespace DmdControlSystem.Tests
         public void Register_BadHexIsLoggedNotWritten()
         {
             Connected();
-            _vm.RegisterAddressText = "";
-            _vm.RegisterValueText = "1";
-            _vm.WriteRegisterCommand.Execute(null);
+            WriteHex("", "1");
             _vm.RegisterAddressText = "0x100";
             _vm.ReadRegisterCommand.Execute(null);
-            _vm.RegisterAddressText = "zz";
-            _vm.WriteRegisterCommand.Execute(null);
+            WriteHex("zz", "1");
 
             Assert.Equal(3, _vm.LogMessages.Count(line => line.Contains("无效的十六进制输入")));
             Assert.All(Board.Registers, value => Assert.Equal(0, value));
@@ -83,11 +85,7 @@ namespace DmdControlSystem.Tests
         {
             Connected();
             foreach (var (addr, value) in new[] { ("03", "1"), ("0D", "1"), ("F3", "5"), ("00", "5"), ("01", "2") })
-            {
-                _vm.RegisterAddressText = addr;
-                _vm.RegisterValueText = value;
-                _vm.WriteRegisterCommand.Execute(null);
-            }
+                WriteHex(addr, value);
             _vm.RefreshCommand.Execute(null);
 
             Assert.True(_vm.InitDone && _vm.AuroraHardErr0 && _vm.AuroraSoftErr2);
