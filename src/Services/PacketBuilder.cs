@@ -376,9 +376,9 @@ namespace DmdControlSystem.Services
             if (packet == null || packet.Length < 8)
                 return false;
 
-            // Scans 4-byte steps from offset 4, so padding that begins off that alignment is
-            // missed, and payload bytes that match the pattern also read as padding.
-            for (int i = 4; i <= packet.Length - 4; i += 4)
+            // Padding starts right after the payload, at any offset, so every byte from offset 4 is
+            // checked; payload bytes that match the pattern also read as padding.
+            for (int i = 4; i <= packet.Length - 4; i++)
             {
                 if (packet[i] == ImagePaddingBytes[0] &&
                     packet[i + 1] == ImagePaddingBytes[1] &&
@@ -406,7 +406,7 @@ namespace DmdControlSystem.Services
 
             if (IsLastPacket(packet))
             {
-                for (int i = 4; i <= packet.Length - 4; i += 4)
+                for (int i = 4; i <= packet.Length - 4; i++)
                 {
                     if (packet[i] == ImagePaddingBytes[0] &&
                         packet[i + 1] == ImagePaddingBytes[1] &&

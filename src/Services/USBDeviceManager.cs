@@ -37,7 +37,7 @@ namespace DmdControlSystem.Services
                 Log("找到设备: " + myUsbDevice.FriendlyName);
 
                 // 自动探测 OUT/IN 端点
-                // 逻辑：跳过控制端点后第一个输入端点和第一个输出端点
+                // 逻辑：跳过控制端点后，每个方向优先取第一个批量端点，没有则取第一个端点
                 CyUSBEndPoint inEndPoint = null;
                 CyUSBEndPoint outEndPoint = null;
 
@@ -53,15 +53,15 @@ namespace DmdControlSystem.Services
                     // 1. 如果是希望的批量传输 (Bulk, bit 1:0 = 10b)
                     if (ept.bIn)
                     {
-                        // Takes the first IN endpoint of any type; a bulk one found later does not
-                        // replace it, because inEndPoint is no longer null.
-                        if (attr == 2 && inEndPoint == null) inEndPoint = ept;
+                        // Takes the first IN endpoint of any type until a bulk one is found, which
+                        // replaces it.
+                        if (attr == 2 && (inEndPoint == null || (inEndPoint.Attributes & 0x03) != 2)) inEndPoint = ept;
                         else if (inEndPoint == null) inEndPoint = ept;
                     }
                     else
                     {
-                        // OUT follows the same first-found rule as IN.
-                        if (attr == 2 && outEndPoint == null) outEndPoint = ept;
+                        // OUT follows the same bulk-first rule as IN.
+                        if (attr == 2 && (outEndPoint == null || (outEndPoint.Attributes & 0x03) != 2)) outEndPoint = ept;
                         else if (outEndPoint == null) outEndPoint = ept;
                     }
                 }

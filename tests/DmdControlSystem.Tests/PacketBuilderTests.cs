@@ -37,6 +37,8 @@ namespace DmdControlSystem.Tests
             byte[] last = PacketBuilder.BuildStaticImagePacket(data, 0, 6, true);
             Assert.Equal(1, PacketBuilder.CheckPacketType(last));
             Assert.Equal(new byte[] { 0xAB, 0xCD }, last.Skip(10).Take(2));
+            Assert.True(PacketBuilder.IsLastPacket(last));
+            Assert.Equal(data, PacketBuilder.ExtractImageData(last));
             Assert.False(PacketBuilder.IsLastPacket(PacketBuilder.BuildDynamicImagePacket(data, 0, 6, false)));
             Assert.Throws<ArgumentException>(() => PacketBuilder.BuildDynamicImagePacket(data, 2, 6, false));
             Assert.Equal(2, PacketBuilder.CalculatePacketCount(1021));
