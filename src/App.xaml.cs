@@ -1,6 +1,4 @@
 using System.Windows;
-using DmdControlSystem.ViewModels;
-using DmdControlSystem.Services;
 
 namespace DmdControlSystem
 {
