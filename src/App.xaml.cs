@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace DmdControlSystem
 {
-    // 1. 定义应用程序主类，继承自 Application 基类
+    // 定义应用程序主类，继承自 Application 基类
     // 这个类负责管理应用的生命周期（启动、运行、关闭）
     public partial class App : Application
     {

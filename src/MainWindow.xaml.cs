@@ -4,15 +4,14 @@ using DmdControlSystem.Services;
 
 namespace DmdControlSystem
 {
-    // 1. 窗口类继承自 Window，实现了接口 IComponentConnector
+    // 窗口类继承自 Window，实现了接口 IComponentConnector
     public partial class MainWindow : Window
     {
-        // 2. 构造函数：窗口启动时执行的第一段代码
+        // 构造函数：窗口启动时执行的第一段代码
         public MainWindow()
         {
             InitializeComponent();
 
-            // <--- 核心代码
             USBDeviceManager usbService = new USBDeviceManager();
             // The view model gets the USB service through its constructor, and bindings in this
             // window resolve against it through DataContext.

@@ -50,7 +50,7 @@ namespace DmdControlSystem.Services
                     // 获取端点类型（低2位）
                     int attr = ept.Attributes & 0x03;
 
-                    // 1. 如果是希望的批量传输 (Bulk, bit 1:0 = 10b)
+                    // 如果是希望的批量传输 (Bulk, bit 1:0 = 10b)
                     if (ept.bIn)
                     {
                         // Takes the first IN endpoint of any type until a bulk one is found, which
