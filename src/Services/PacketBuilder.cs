@@ -346,8 +346,7 @@ namespace DmdControlSystem.Services
         /// </summary>
         public static int CalculatePacketCount(int dataSize)
         {
-            int payloadPerPacket = GRAY8_PAYLOAD_PER_PACKET;
-            return (dataSize + payloadPerPacket - 1) / payloadPerPacket;
+            return (dataSize + GRAY8_PAYLOAD_PER_PACKET - 1) / GRAY8_PAYLOAD_PER_PACKET;
         }
 
         /// <summary>

@@ -67,9 +67,7 @@ namespace DmdControlSystem.Services
             _usbTransport.Write(readPacket);
 
             // 读取并验证响应帧
-            ushort readData = ReadAndValidateResponse(addr, isWriteAck: false);
-
-            return readData;
+            return ReadAndValidateResponse(addr, isWriteAck: false);
         }
 
         /// <summary>
